@@ -1,10 +1,9 @@
+// Stand-in for the host's synchronization library TSSyncLib: the enums its interop assembly declares.
 namespace TSSyncLib {
     
     
     // COM enum TSSyncLib.EnqueueResult
     // {85C78E97-5ED1-11D3-BC07-006008CA11D4}
-    [System.Runtime.InteropServices.TypeIdentifier("85C78E97-5ED1-11D3-BC07-006008CA11D4",
-        "TSSyncLib.EnqueueResult")]
     public enum EnqueueResult {
         EnqueueResult_Enqueued = 0,
         EnqueueResult_DiscardedElement = 1,
@@ -13,8 +12,6 @@ namespace TSSyncLib {
     
     // COM enum TSSyncLib.FullQueueOption
     // {85C78E97-5ED1-11D3-BC07-006008CA11D4}
-    [System.Runtime.InteropServices.TypeIdentifier("85C78E97-5ED1-11D3-BC07-006008CA11D4",
-        "TSSyncLib.FullQueueOption")]
     public enum FullQueueOption {
         FullQueueOption_Wait = 0,
         FullQueueOption_DiscardFrontElement = 1,
@@ -24,8 +21,6 @@ namespace TSSyncLib {
     
     // COM enum TSSyncLib.WaitResult
     // {85C78E97-5ED1-11D3-BC07-006008CA11D4}
-    [System.Runtime.InteropServices.TypeIdentifier("85C78E97-5ED1-11D3-BC07-006008CA11D4",
-        "TSSyncLib.WaitResult")]
     public enum WaitResult {
         WaitResult_Success = 0,
         WaitResult_TimeoutOccurred = 1,
