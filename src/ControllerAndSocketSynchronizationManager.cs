@@ -401,7 +401,7 @@ namespace ManagedModelSupport
 			// states are refreshed, so stopped sockets drop out of IsActive and the sync check can
 			// succeed.
 			this.mTestSocketRequestQueue.Dequeue(true, true, this.mControllerRequest, 1.0, seqContext, true, out waitResult);
-			if (WaitResult.WaitResult_Satisfied == waitResult)
+			if (WaitResult.WaitResult_Success == waitResult)
 			{
 				string request = this.mControllerRequest.GetValString("Request", 0);
 				bool socketWaitsForController = this.mControllerRequest.GetValBoolean("WaitForController", 0);

@@ -104,8 +104,8 @@ namespace ManagedModelSupport
         {
             mEngine = engine;
             // The shared user plugin folder is searched before the NI one.
-            mPublicComponentsPath = Path.Combine(mEngine.GetTestStandPath(TestStandPaths.TestStandPath_SharedUser), "Models\\ModelPlugins");
-            mNIComponentsPath = Path.Combine(mEngine.GetTestStandPath(TestStandPaths.TestStandPath_NIUser), "Models\\ModelPlugins");
+            mPublicComponentsPath = Path.Combine(mEngine.GetTestStandPath(TestStandPaths.TestStandPath_SharedUser), "Models", "ModelPlugins");
+            mNIComponentsPath = Path.Combine(mEngine.GetTestStandPath(TestStandPaths.TestStandPath_NIUser), "Models", "ModelPlugins");
         }
 
         /// <summary>

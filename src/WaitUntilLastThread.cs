@@ -54,7 +54,7 @@ namespace ManagedModelSupport
                 bool alreadyExists;
                 // An empty name gives an unnamed notification, so each wait gets its own.
                 mNotification = SM.CreateNotification("", out alreadyExists);
-                var thread = new Thread(new ThreadStart(this.Monitor));
+                var thread = new System.Threading.Thread(new ThreadStart(this.Monitor));
                 thread.Start();
                 WaitResult waitResult;
                 // The timeout of -1 waits with no limit. Only the monitor thread releases this
@@ -77,7 +77,7 @@ namespace ManagedModelSupport
                 // cannot outlive a stop request.
                 while (mQueryStopWaiting.StopWaiting() == false && mExecution.GetTerminationMonitorStatus(TerminationHandle, mSequenceContext) == false)
                 {
-                    Thread.Sleep(mSleepInterval);
+                    System.Threading.Thread.Sleep(mSleepInterval);
                 }
             }
             catch (Exception ex)
