@@ -51,7 +51,7 @@ namespace NationalInstruments.TestStand.Interop.API
             {
                 mThreads.Add(thread);
             }
-            new System.Threading.Thread(() => Run(thread, body)).Start();
+            new System.Threading.Thread(() => Run(thread, body)) { IsBackground = true }.Start();
             return thread;
         }
 
