@@ -31,10 +31,15 @@ namespace ManagedModelSupport.Tests
             return error;
         }
 
+        public static PropertyObject NewContainer(Engine engine, bool asArray = false)
+        {
+            return engine.NewPropertyObject(PropertyValueTypes.PropValType_Container, asArray, string.Empty, 0);
+        }
+
         // The model's TestSockets array: each socket running, enabled and told to continue testing.
         public static PropertyObject NewSocketData(Engine engine, int numTestSockets)
         {
-            PropertyObject sockets = engine.NewPropertyObject(PropertyValueTypes.PropValType_Container, true, string.Empty, 0);
+            PropertyObject sockets = NewContainer(engine, true);
             sockets.SetNumElements(numTestSockets, 0);
             for (int socketIndex = 0; socketIndex < numTestSockets; socketIndex++)
             {
