@@ -28,7 +28,7 @@ namespace NationalInstruments.TestStand.Interop.API
         private readonly Engine mEngine;
         // The threads that still run; Monitor.PulseAll on it wakes the waits for their end.
         private readonly List<Thread> mThreads = new List<Thread>();
-        private ExecutionTerminationStates mTermState = ExecutionTerminationStates.ExecTermState_Normal;
+        private volatile ExecutionTerminationStates mTermState = ExecutionTerminationStates.ExecTermState_Normal;
 
         public readonly PropertyObject ErrorObject;
         public volatile string ResultStatus = "Passed";

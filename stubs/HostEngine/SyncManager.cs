@@ -73,7 +73,7 @@ namespace TSSyncLib
 
     public class Queue
     {
-        private readonly LinkedList<PropertyObject> mElements = new LinkedList<PropertyObject>();
+        private readonly Queue<PropertyObject> mElements = new Queue<PropertyObject>();
         private readonly int mMaxElements;
 
         internal Queue(int maxElements)
@@ -81,8 +81,8 @@ namespace TSSyncLib
             mMaxElements = maxElements;
         }
 
-        // Waits for room only when the queue was made with a size.
-        public void Enqueue(bool atFront, FullQueueOption fullQueueOption, PropertyObject element, bool unused, double timeoutInSeconds, SequenceContext sequenceContext, bool processWindowsMsgs, out WaitResult waitResult, out EnqueueResult enqueueResult)
+        // Adds the element at the back, and waits for room only when the queue was made with a size.
+        public void Enqueue(bool unused1, FullQueueOption fullQueueOption, PropertyObject element, bool unused2, double timeoutInSeconds, SequenceContext sequenceContext, bool processWindowsMsgs, out WaitResult waitResult, out EnqueueResult enqueueResult)
         {
             lock (mElements)
             {
@@ -90,34 +90,23 @@ namespace TSSyncLib
                 enqueueResult = EnqueueResult.EnqueueResult_NotEnqueued;
                 if (waitResult == WaitResult.WaitResult_Success)
                 {
-                    if (atFront)
-                    {
-                        mElements.AddFirst(element);
-                    }
-                    else
-                    {
-                        mElements.AddLast(element);
-                    }
+                    mElements.Enqueue(element);
                     enqueueResult = EnqueueResult.EnqueueResult_Enqueued;
                     Monitor.PulseAll(mElements);
                 }
             }
         }
 
-        // Waits for an element; on success the destination reference refers to it.
-        public void Dequeue(bool removeElement, bool unused, PropertyObject destination, double timeoutInSeconds, SequenceContext sequenceContext, bool processWindowsMsgs, out WaitResult waitResult)
+        // Waits for an element and removes it; on success the destination reference refers to it.
+        public void Dequeue(bool unused1, bool unused2, PropertyObject destination, double timeoutInSeconds, SequenceContext sequenceContext, bool processWindowsMsgs, out WaitResult waitResult)
         {
             lock (mElements)
             {
                 waitResult = Waiting.Until(mElements, () => mElements.Count > 0, timeoutInSeconds, sequenceContext);
                 if (waitResult == WaitResult.WaitResult_Success)
                 {
-                    destination.SetValInterface("", 0, mElements.First.Value);
-                    if (removeElement)
-                    {
-                        mElements.RemoveFirst();
-                        Monitor.PulseAll(mElements);
-                    }
+                    destination.SetValInterface("", 0, mElements.Dequeue());
+                    Monitor.PulseAll(mElements);
                 }
             }
         }
