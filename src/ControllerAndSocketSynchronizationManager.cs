@@ -469,12 +469,11 @@ namespace ManagedModelSupport
 			}
 			else
 			{
-				// These locals are not reset per socket. A socket whose Execution is null reuses
-				// the previous socket's states, starting from Stopped/Normal.
-				ExecutionRunStates socketExecState = ExecutionRunStates.ExecRunState_Stopped;
-				ExecutionTerminationStates socketTermState = ExecutionTerminationStates.ExecTermState_Normal;
 				for (int socketIndex = 0; socketIndex < this.mNumTestSockets; ++socketIndex)
 				{
+					// A socket whose Execution is null counts as Stopped/Normal.
+					ExecutionRunStates socketExecState = ExecutionRunStates.ExecRunState_Stopped;
+					ExecutionTerminationStates socketTermState = ExecutionTerminationStates.ExecTermState_Normal;
 					if (this.mTestSocket[socketIndex].Execution != null)
 					{
 						this.mTestSocket[socketIndex].Execution.GetStates(out socketExecState, out socketTermState);

@@ -131,6 +131,20 @@ namespace ManagedModelSupport.Tests
             Assert.False(sockets.GetValBoolean("[2].Running", 0));
         }
 
+        [Fact]
+        public void SocketWithNoExecutionStops()
+        {
+            PropertyObject sockets = Host.NewSocketData(mEngine, 2);
+            Host.Run(mEngine, context =>
+            {
+                ControllerAndSocketSynchronizationCleanup cleanup = null;
+                ControllerAndSocketSynchronizationManager manager = new ControllerAndSocketSynchronizationManager(context, 2, sockets, false, ref cleanup);
+                manager.AddSocketExecution(context.Execution, 0);
+                manager.MonitorBatchThreads(false, 0);
+            });
+            Assert.False(sockets.GetValBoolean("[1].Running", 0));
+        }
+
         [Theory]
         [InlineData("Other", true, "The controller expected the request 'Start' from a test socket, but the test socket sent the request 'Other'.")]
         [InlineData("Start", false, "A test socket sent the request 'Start' with another setting for waiting for the controller than the controller expected.")]
